@@ -64,15 +64,6 @@ public sealed partial class MainWindow : Window
     private Button SaveProfileButton;
     private Button DeleteProfileButton;
 
-    private sealed class SyncIndex
-    {
-        /// <summary>
-        /// Ordinal comparison keeps paths that differ only in case as separate entries.
-        /// </summary>
-        public Dictionary<string, long> Files { get; } = new(StringComparer.Ordinal);
-        public HashSet<string> Dirs { get; } = new(StringComparer.Ordinal);
-    }
-
     /// <summary>
     /// Children are added in display order, so reordering the Add calls moves the controls on
     /// screen.
@@ -81,16 +72,16 @@ public sealed partial class MainWindow : Window
     {
         NotificationBar = new InfoBar();
 
-        var copyLogButton = new Button();
+        var copyLogButton = new Button { Content = "Copy log" };
         copyLogButton.Click += CopyLogButton_Click;
-        var clearLogButton = new Button();
+        var clearLogButton = new Button { Content = "Clear log" };
         clearLogButton.Click += ClearLogButton_Click;
 
         LogListView = new ListView { ItemTemplate = CreateLogEntryTemplate() };
 
-        RawCommandTextBox = new TextBox();
+        RawCommandTextBox = new TextBox { PlaceholderText = "Raw command" };
         RawCommandTextBox.KeyDown += RawCommandTextBox_KeyDown;
-        var sendRawCommandButton = new Button();
+        var sendRawCommandButton = new Button { Content = "Send" };
         sendRawCommandButton.Click += SendRawCommandButton_Click;
 
         QueueSummaryText = new TextBlock();
@@ -107,89 +98,89 @@ public sealed partial class MainWindow : Window
         TransferStatusLabel = new TextBlock();
         TransferProgressBar = new ProgressBar();
         TransferProgressText = new TextBlock();
-        ParallelTransfersComboBox = new ComboBox();
-        CancelTransferButton = new Button();
+        ParallelTransfersComboBox = new ComboBox { ItemsSource = new[] { 1, 2, 3, 4, 5 } };
+        CancelTransferButton = new Button { Content = "Cancel" };
         CancelTransferButton.Click += CancelTransferButton_Click;
 
-        RemoteListView = new ListView();
+        RemoteListView = new ListView { ItemTemplate = CreateFtpItemTemplate() };
         RemoteListView.DoubleTapped += RemoteListView_DoubleTapped;
-        RemoteEmptyState = new StackPanel();
+        RemoteEmptyState = new StackPanel { Children = { new TextBlock { Text = "Nothing to show" } } };
         RemoteListView.ContextFlyout = CreateMenuFlyout(
-            DownloadSelectedButton_Click,
-            RenameRemoteSelectedButton_Click,
-            PermissionsRemoteSelectedButton_Click,
-            ChangeOwnerRemoteSelectedButton_Click,
-            DeleteRemoteSelectedButton_Click,
-            NewRemoteFolderButton_Click,
-            RemoteRefreshButton_Click);
+            ("Download", DownloadSelectedButton_Click),
+            ("Rename", RenameRemoteSelectedButton_Click),
+            ("Permissions", PermissionsRemoteSelectedButton_Click),
+            ("Change owner", ChangeOwnerRemoteSelectedButton_Click),
+            ("Delete", DeleteRemoteSelectedButton_Click),
+            ("New folder", NewRemoteFolderButton_Click),
+            ("Refresh", RemoteRefreshButton_Click));
 
-        DownloadSelectedButton = new Button();
+        DownloadSelectedButton = new Button { Content = "Download" };
         DownloadSelectedButton.Click += DownloadSelectedButton_Click;
-        NewRemoteFolderButton = new Button();
+        NewRemoteFolderButton = new Button { Content = "New folder" };
         NewRemoteFolderButton.Click += NewRemoteFolderButton_Click;
-        RenameRemoteSelectedButton = new Button();
+        RenameRemoteSelectedButton = new Button { Content = "Rename" };
         RenameRemoteSelectedButton.Click += RenameRemoteSelectedButton_Click;
-        PermissionsRemoteSelectedButton = new Button();
+        PermissionsRemoteSelectedButton = new Button { Content = "Permissions" };
         PermissionsRemoteSelectedButton.Click += PermissionsRemoteSelectedButton_Click;
-        DeleteRemoteSelectedButton = new Button();
+        DeleteRemoteSelectedButton = new Button { Content = "Delete" };
         DeleteRemoteSelectedButton.Click += DeleteRemoteSelectedButton_Click;
 
-        RemotePathTextBox = new TextBox();
+        RemotePathTextBox = new TextBox { PlaceholderText = "Remote path" };
         RemotePathTextBox.KeyDown += RemotePathTextBox_KeyDown;
-        RemoteGoButton = new Button();
+        RemoteGoButton = new Button { Content = "Go" };
         RemoteGoButton.Click += RemoteGoButton_Click;
-        RemoteUpButton = new Button();
+        RemoteUpButton = new Button { Content = "Up" };
         RemoteUpButton.Click += RemoteUpButton_Click;
-        RemoteRefreshButton = new Button();
+        RemoteRefreshButton = new Button { Content = "Refresh" };
         RemoteRefreshButton.Click += RemoteRefreshButton_Click;
 
         ConnectionStatusText = new TextBlock();
         ConnectionStatusBadge = new Border { Child = ConnectionStatusText };
 
-        CenterUploadButton = new Button();
+        CenterUploadButton = new Button { Content = "Upload →" };
         CenterUploadButton.Click += UploadSelectedButton_Click;
-        CenterDownloadButton = new Button();
+        CenterDownloadButton = new Button { Content = "← Download" };
         CenterDownloadButton.Click += DownloadSelectedButton_Click;
-        SyncUpButton = new Button();
+        SyncUpButton = new Button { Content = "Sync up →" };
         SyncUpButton.Click += SyncUpButton_Click;
-        SyncDownButton = new Button();
+        SyncDownButton = new Button { Content = "← Sync down" };
         SyncDownButton.Click += SyncDownButton_Click;
 
-        LocalListView = new ListView();
+        LocalListView = new ListView { ItemTemplate = CreateFtpItemTemplate() };
         LocalListView.DoubleTapped += LocalListView_DoubleTapped;
         LocalListView.ContextFlyout = CreateMenuFlyout(
-            UploadSelectedButton_Click,
-            LocalRefreshButton_Click);
+            ("Upload", UploadSelectedButton_Click),
+            ("Refresh", LocalRefreshButton_Click));
 
-        UploadSelectedButton = new Button();
+        UploadSelectedButton = new Button { Content = "Upload selected" };
         UploadSelectedButton.Click += UploadSelectedButton_Click;
-        PickAndUploadFilesButton = new Button();
+        PickAndUploadFilesButton = new Button { Content = "Pick and upload" };
         PickAndUploadFilesButton.Click += PickAndUploadFilesButton_Click;
-        LocalRefreshButton = new Button();
+        LocalRefreshButton = new Button { Content = "Refresh" };
         LocalRefreshButton.Click += LocalRefreshButton_Click;
 
-        LocalPathTextBox = new TextBox();
+        LocalPathTextBox = new TextBox { PlaceholderText = "Local path" };
         LocalPathTextBox.KeyDown += LocalPathTextBox_KeyDown;
-        LocalGoButton = new Button();
+        LocalGoButton = new Button { Content = "Go" };
         LocalGoButton.Click += LocalGoButton_Click;
-        LocalUpButton = new Button();
+        LocalUpButton = new Button { Content = "Up" };
         LocalUpButton.Click += LocalUpButton_Click;
-        LocalBrowseButton = new Button();
+        LocalBrowseButton = new Button { Content = "Browse" };
         LocalBrowseButton.Click += LocalBrowseButton_Click;
-        LocalDesktopButton = new Button();
+        LocalDesktopButton = new Button { Content = "Desktop" };
         LocalDesktopButton.Click += LocalDesktopButton_Click;
-        LocalDocumentsButton = new Button();
+        LocalDocumentsButton = new Button { Content = "Documents" };
         LocalDocumentsButton.Click += LocalDocumentsButton_Click;
-        LocalDownloadsButton = new Button();
+        LocalDownloadsButton = new Button { Content = "Downloads" };
         LocalDownloadsButton.Click += LocalDownloadsButton_Click;
 
-        HostTextBox = new TextBox();
-        PortTextBox = new TextBox();
-        UsernameTextBox = new TextBox();
-        PasswordBox = new PasswordBox();
-        EncryptionComboBox = new ComboBox();
+        HostTextBox = new TextBox { PlaceholderText = "Host" };
+        PortTextBox = new TextBox { PlaceholderText = "Port" };
+        UsernameTextBox = new TextBox { PlaceholderText = "Username" };
+        PasswordBox = new PasswordBox { PlaceholderText = "Password" };
+        EncryptionComboBox = new ComboBox { ItemsSource = new[] { "FTP", "FTPS (explicit)", "FTPS (implicit)", "SFTP" } };
         EncryptionComboBox.SelectionChanged += EncryptionComboBox_SelectionChanged;
-        var clearConnectionFieldsButton = new Button();
+        var clearConnectionFieldsButton = new Button { Content = "Clear" };
         clearConnectionFieldsButton.Click += ClearConnectionFieldsButton_Click;
 
         ConnectingProgressRing = new ProgressRing();
@@ -198,20 +189,20 @@ public sealed partial class MainWindow : Window
         ConnectButton = new Button { Content = Row(ConnectingProgressRing, ConnectButtonIcon, ConnectButtonText) };
         ConnectButton.Click += ConnectButton_Click;
 
-        AddServerButton = new Button();
+        AddServerButton = new Button { Content = "Add server" };
         AddServerButton.Click += AddServerButton_Click;
-        SiteManagerButton = new Button();
+        SiteManagerButton = new Button { Content = "Site manager" };
         SiteManagerButton.Click += SiteManagerButton_Click;
-        SettingsButton = new Button();
+        SettingsButton = new Button { Content = "Settings" };
         SettingsButton.Click += SettingsButton_Click;
-        AboutButton = new Button();
+        AboutButton = new Button { Content = "About" };
         AboutButton.Click += AboutButton_Click;
 
-        ProfileComboBox = new ComboBox();
+        ProfileComboBox = new ComboBox { PlaceholderText = "Saved servers" };
         ProfileComboBox.SelectionChanged += ProfileComboBox_SelectionChanged;
-        SaveProfileButton = new Button();
+        SaveProfileButton = new Button { Content = "Save" };
         SaveProfileButton.Click += SaveProfileButton_Click;
-        DeleteProfileButton = new Button();
+        DeleteProfileButton = new Button { Content = "Delete" };
         DeleteProfileButton.Click += DeleteProfileButton_Click;
 
         var remoteListHost = new Grid();
@@ -268,13 +259,13 @@ public sealed partial class MainWindow : Window
         return row;
     }
 
-    private static MenuFlyout CreateMenuFlyout(params RoutedEventHandler[] handlers)
+    private static MenuFlyout CreateMenuFlyout(params (string Text, RoutedEventHandler Handler)[] handlers)
     {
         var flyout = new MenuFlyout();
         // Menu items follow the order of the handlers given.
-        foreach (var handler in handlers)
+        foreach (var (text, handler) in handlers)
         {
-            var item = new MenuFlyoutItem();
+            var item = new MenuFlyoutItem { Text = text };
             item.Click += handler;
             flyout.Items.Add(item);
         }
@@ -301,6 +292,29 @@ public sealed partial class MainWindow : Window
             "</Grid>" +
             "</DataTemplate>";
         // Load returns object and throws on malformed markup.
+        return (DataTemplate)XamlReader.Load(xaml);
+    }
+
+    private static DataTemplate CreateFtpItemTemplate()
+    {
+        // Binds FtpItem's display properties by name, as the log template does.
+        const string xaml =
+            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+            "<Grid ColumnSpacing=\"12\">" +
+            "<Grid.ColumnDefinitions>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "<ColumnDefinition Width=\"*\"/>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "</Grid.ColumnDefinitions>" +
+            "<FontIcon Grid.Column=\"0\" Glyph=\"{Binding Glyph}\"/>" +
+            "<TextBlock Grid.Column=\"1\" Text=\"{Binding Name}\"/>" +
+            "<TextBlock Grid.Column=\"2\" Text=\"{Binding FormattedSize}\"/>" +
+            "<TextBlock Grid.Column=\"3\" Text=\"{Binding FormattedModified}\"/>" +
+            "<TextBlock Grid.Column=\"4\" Text=\"{Binding Permissions}\"/>" +
+            "</Grid>" +
+            "</DataTemplate>";
         return (DataTemplate)XamlReader.Load(xaml);
     }
 }

@@ -17,10 +17,15 @@ namespace DradaNo
         private readonly Services.ConfigService _configService = new();
         private Models.AppConfig _config = new();
         private List<Models.CertificatePin> _pinnedCerts = new();
+        private readonly Services.PinStore _pinStore;
 
-        public SettingsWindow()
+        public Models.AppConfig Config => _config;
+
+        public SettingsWindow(Services.PinStore pinStore)
         {
             InitializeComponent();
+            _pinStore = pinStore;
+            _config = _configService.LoadAsync().GetAwaiter().GetResult();
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "1", Tag = 1 });
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "2", Tag = 2 });
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "3", Tag = 3 });
@@ -63,9 +68,22 @@ namespace DradaNo
             int logIndex = logLevel == "debug" ? 0 : logLevel == "info" ? 1 : logLevel == "warn" || logLevel == "warning" ? 2 : logLevel == "error" ? 3 : 0;
             LogLevelCombo.SelectedIndex = logIndex;
 
+            SegmentThresholdBox.Minimum = 1;
+            SegmentThresholdBox.Value = _config.Transfer.SegmentThresholdMb;
+            for (int segments = 2; segments <= 8; segments++)
+                SegmentsCombo.Items.Add(new ComboBoxItem { Content = segments.ToString(), Tag = segments });
+            SegmentsCombo.SelectedIndex = Math.Clamp(_config.Transfer.SegmentCount - 2, 0, 6);
+
+            UpdateStartupToggle.IsOn = _config.Update.CheckAtStartup;
+            UpdateUrlBox.Text = _config.Update.ManifestUrl;
+            ConfigPathText.Text = _configService.ConfigPath;
+            LoadPins();
+
             ParallelismCombo.SelectionChanged += (s, e) => { ApplyConfig(); };
             RetriesCombo.SelectionChanged += (s, e) => { ApplyConfig(); };
             SegmentedToggle.Toggled += (s, e) => { ApplyConfig(); };
+            SegmentThresholdBox.ValueChanged += (s, e) => { ApplyConfig(); };
+            SegmentsCombo.SelectionChanged += (s, e) => { ApplyConfig(); };
             ConnectAttemptsCombo.SelectionChanged += (s, e) => { ApplyConfig(); };
             CertValidationCombo.SelectionChanged += (s, e) => { ApplyConfig(); };
             RestrictAlgorithmsToggle.Toggled += (s, e) => { ApplyConfig(); };
@@ -81,6 +99,10 @@ namespace DradaNo
             var retItem = RetriesCombo.SelectedItem as ComboBoxItem;
             _config.Transfer.MaxRetries = retItem?.Tag as int? ?? 3;
             _config.Transfer.SegmentedUploads = SegmentedToggle.IsOn;
+            if (!double.IsNaN(SegmentThresholdBox.Value)) _config.Transfer.SegmentThresholdMb = (int)SegmentThresholdBox.Value;
+            _config.Transfer.SegmentCount = (SegmentsCombo.SelectedItem as ComboBoxItem)?.Tag as int? ?? 4;
+            _config.Update.CheckAtStartup = UpdateStartupToggle.IsOn;
+            _config.Update.ManifestUrl = UpdateUrlBox.Text.Trim();
 
             var ccItem = ConnectAttemptsCombo.SelectedItem as ComboBoxItem;
             _config.Connection.ConnectAttempts = ccItem?.Tag as int? ?? 3;
@@ -114,7 +136,7 @@ namespace DradaNo
 
         private async Task LoadAsync()
         {
-            await _configService.LoadAsync();
+            _config = await _configService.LoadAsync();
         }
 
         private async Task UpdateConfigAndSaveAsync()
@@ -195,24 +217,22 @@ namespace DradaNo
 
         private void ClearPinsButton_Click(object sender, RoutedEventArgs e)
         {
+            _pinStore.Clear();
             _pinnedCerts.Clear();
             PinsStatusText.Text = "No pinned certificates.";
         }
 
         private void LoadPins()
         {
-            // Populate certificate pins
-            if (_config.CertificatePins != null)
+            // Populate certificate pins from the store the connections use
+            foreach (var kvp in _pinStore.GetAll())
             {
-                foreach (var kvp in _config.CertificatePins.Pins)
+                _pinnedCerts.Add(new Models.CertificatePin
                 {
-                    _pinnedCerts.Add(new Models.CertificatePin
-                    {
-                        ServerIdentifier = keyToServerId(kvp.Key),
-                        Hash = kvp.Value,
-                        Algorithm = "sha256",
-                    });
-                }
+                    ServerIdentifier = keyToServerId(kvp.Key),
+                    Hash = kvp.Value,
+                    Algorithm = "sha256",
+                });
             }
 
             if (_pinnedCerts.Count > 0)

@@ -16,6 +16,9 @@ namespace DradaNo.Services
         private readonly bool _isSandbox;
         private readonly HttpClient _rawHttpClient;
 
+        /// <summary>DRADANO_PAYPAL_URL, when set, replaces the PayPal hosts (e.g. the stand-in in stubs/).</summary>
+        private static string OverrideUrl => Environment.GetEnvironmentVariable("DRADANO_PAYPAL_URL");
+
         public PayPalPaymentService(string clientId, string clientSecret, bool isSandbox = true)
         {
             _clientId = clientId;
@@ -24,7 +27,7 @@ namespace DradaNo.Services
             _rawHttpClient = new HttpClient();
             
             // Use the PayPal sandbox or live endpoint
-            string baseUrl = _isSandbox ? "https://api-m.sandbox.paypal.com" : "https://api-m.paypal.com";
+            string baseUrl = OverrideUrl ?? (_isSandbox ? "https://api-m.sandbox.paypal.com" : "https://api-m.paypal.com");
             _rawHttpClient.BaseAddress = new Uri(baseUrl);
             
             // Setup default headers
@@ -156,7 +159,7 @@ namespace DradaNo.Services
 
         public string GetCheckoutUrl(string orderId)
         {
-            return $"{(_isSandbox ? "https://www.sandbox.paypal.com" : "https://www.paypal.com")}/checkout?token={orderId}";
+            return $"{OverrideUrl ?? (_isSandbox ? "https://www.sandbox.paypal.com" : "https://www.paypal.com")}/checkout?token={orderId}";
         }
 
         public bool SaveLicense(string userEmail, string transactionId)

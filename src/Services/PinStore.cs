@@ -51,6 +51,11 @@ namespace DradaNo.Services
             lock (_lock) { EnsureLoaded(); _pins[key] = fingerprint; SaveUnsafe(); }
         }
 
+        public Dictionary<string, string> GetAll()
+        {
+            lock (_lock) { EnsureLoaded(); return new Dictionary<string, string>(_pins); }
+        }
+
         public int Clear()
         {
             lock (_lock) { EnsureLoaded(); var count = _pins.Count; _pins.Clear(); SaveUnsafe(); return count; }
