@@ -412,32 +412,26 @@ public sealed partial class MainWindow
         await ShowRemoteAsync(_remotePath);
     }
 
-    private async void SyncUpButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (_client == null) return;
-        try
-        {
-            await RunTransfersAsync(await SyncService.PlanUploadAsync(_client, _localPath, _remotePath, true));
-        }
-        catch (Exception ex)
-        {
-            Log(LogType.Error, $"Sync up failed: {ex.Message}");
-        }
-        await ShowRemoteAsync(_remotePath);
-    }
+    private async void SyncUpButton_Click(object sender, RoutedEventArgs e) => await SyncAsync(true);
 
-    private async void SyncDownButton_Click(object sender, RoutedEventArgs e)
+    private async void SyncDownButton_Click(object sender, RoutedEventArgs e) => await SyncAsync(false);
+
+    /// <summary>Mirrors the current local folder to the current remote folder (up) or back.</summary>
+    private async Task SyncAsync(bool up)
     {
         if (_client == null) return;
         try
         {
-            await RunTransfersAsync(await SyncService.PlanDownloadAsync(_client, _remotePath, _localPath, true));
+            await RunTransfersAsync(up
+                ? await SyncService.PlanUploadAsync(_client, _localPath, _remotePath, true)
+                : await SyncService.PlanDownloadAsync(_client, _remotePath, _localPath, true));
         }
         catch (Exception ex)
         {
-            Log(LogType.Error, $"Sync down failed: {ex.Message}");
+            Log(LogType.Error, $"Sync failed: {ex.Message}");
         }
-        ShowLocal(_localPath);
+        if (up) await ShowRemoteAsync(_remotePath);
+        else ShowLocal(_localPath);
     }
 
     private async Task RunTransfersAsync(List<TransferJob> jobs)
