@@ -22,8 +22,11 @@ namespace DradaNo.Tests
         [ModuleInitializer]
         public static void Init()
         {
-            Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("dradano-home").FullName);
+            var home = Directory.CreateTempSubdirectory("dradano-home").FullName;
+            Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            // Without it .NET gives an empty LocalApplicationData and the files land in the working folder.
+            Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         }
 
         public static int FreePort()
