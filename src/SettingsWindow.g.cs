@@ -16,6 +16,7 @@ namespace DradaNo
 
         private readonly Services.ConfigService _configService = new();
         private Models.AppConfig _config = new();
+        private readonly Models.AppConfig _openedConfig;
         private List<Models.CertificatePin> _pinnedCerts = new();
         private readonly Services.PinStore _pinStore;
 
@@ -26,6 +27,7 @@ namespace DradaNo
             InitializeComponent();
             _pinStore = pinStore;
             _config = _configService.LoadAsync().GetAwaiter().GetResult();
+            _openedConfig = _configService.LoadAsync().GetAwaiter().GetResult();
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "1", Tag = 1 });
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "2", Tag = 2 });
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "3", Tag = 3 });
@@ -54,7 +56,7 @@ namespace DradaNo
             CertValidationCombo.Items.Add(new ComboBoxItem { Content = "Strict", Tag = "strict" });
             CertValidationCombo.Items.Add(new ComboBoxItem { Content = "Accept all (testing only)", Tag = "accept-all" });
             string certMode = _config.Security.CertificateValidation.ToLowerInvariant();
-            int certIndex = certMode == "tofu" ? 0 : (certMode == "strict" ? 1 : 2);
+            int certIndex = certMode == "accept-all" ? 2 : (certMode == "strict" ? 1 : 0);
             CertValidationCombo.SelectedIndex = certIndex;
 
             // Restrict algorithms
@@ -107,9 +109,9 @@ namespace DradaNo
             var ccItem = ConnectAttemptsCombo.SelectedItem as ComboBoxItem;
             _config.Connection.ConnectAttempts = ccItem?.Tag as int? ?? 3;
 
-            string certTag = "accept-all";
-            if (CertValidationCombo.SelectedItem is ComboBoxItem cv) certTag = cv.Tag?.ToString() ?? "accept-all";
-            _config.Security.CertificateValidation = certTag switch { "tofu" => "tofu", "strict" => "strict", _ => "accept-all" };
+            string certTag = "tofu";
+            if (CertValidationCombo.SelectedItem is ComboBoxItem cv) certTag = cv.Tag?.ToString() ?? "tofu";
+            _config.Security.CertificateValidation = certTag switch { "accept-all" => "accept-all", "strict" => "strict", _ => "tofu" };
             _config.Security.RestrictAlgorithms = RestrictAlgorithmsToggle.IsOn;
 
             string logTag = "debug";
@@ -157,16 +159,19 @@ namespace DradaNo
             }
         }
 
-        private void SaveButton_Click(object sender, RoutedEventArgs e)
+        private async void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             ApplyConfig();
-            DispatcherQueue.TryEnqueue(async () => await UpdateConfigAndSaveAsync());
+            await UpdateConfigAndSaveAsync();
             Saved = true;
             Close();
         }
 
         private async void CancelButton_Click(object sender, RoutedEventArgs e)
         {
+            // Changes were saved as they were made; put back what was saved when the window opened.
+            _config = _openedConfig;
+            await UpdateConfigAndSaveAsync();
             await LoadAsync();
             Saved = false;
             Close();
@@ -247,9 +252,9 @@ namespace DradaNo
                 int idx = key.IndexOf(']');
                 if (idx > 0)
                 {
-                    var host = key.Substring(0, idx + 3);
-                    var portStr = host.Substring(host.IndexOf(':') + 1);
-                    return host + ":" + portStr;
+                    var host = key.Substring(0, idx + 1);
+                    var portStr = key.Substring(idx + 1).TrimStart(':');
+                    return portStr.Length > 0 ? host + ":" + portStr : host;
                 }
             }
             return key;

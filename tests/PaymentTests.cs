@@ -51,6 +51,7 @@ namespace DradaNo.Tests
         public PaymentTests(StandInFixture standIn)
         {
             _standIn = standIn;
+            Directory.CreateDirectory(Path.GetDirectoryName(LicensePath));
             File.Delete(LicensePath);
         }
 

@@ -43,6 +43,14 @@ namespace DradaNo.Tests
             var loaded = Assert.Single(await storage.LoadProfilesAsync());
             Assert.Equal((profile.Id, "box", "h", 2222, "u", "p", FtpProtocol.Sftp, "/srv", "/k", "pp"),
                 (loaded.Id, loaded.Name, loaded.Host, loaded.Port, loaded.Username, loaded.Password, loaded.Protocol, loaded.RemotePath, loaded.SshKeyFilePath, loaded.SshKeyPassphrase));
+
+            // An unreadable file gives no servers, but the next save must not destroy it.
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DradaNo", "profiles.json");
+            var saved = File.ReadAllText(path);
+            File.WriteAllText(path, saved + "{");
+            Assert.Empty(await storage.LoadProfilesAsync());
+            await storage.SaveProfilesAsync(new List<FtpProfile>());
+            Assert.Equal(saved + "{", File.ReadAllText(path + ".bak"));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using DradaNo.Models;
 
@@ -7,6 +8,8 @@ namespace DradaNo.Services
 {
     public class ConfigService
     {
+        private static readonly SemaphoreSlim SaveLock = new(1, 1);
+
         public string ConfigPath { get; }
 
         public ConfigService()
@@ -33,7 +36,10 @@ namespace DradaNo.Services
 
         public async Task SaveAsync(AppConfig config)
         {
-            await File.WriteAllTextAsync(ConfigPath, JsonSerializer.Serialize(config, AppJsonContext.Default.AppConfig));
+            // One write at a time: the settings window saves on every change and again on Save.
+            await SaveLock.WaitAsync();
+            try { await File.WriteAllTextAsync(ConfigPath, JsonSerializer.Serialize(config, AppJsonContext.Default.AppConfig)); }
+            finally { SaveLock.Release(); }
         }
     }
 }

@@ -42,6 +42,8 @@ namespace DradaNo.Services
             }
             catch
             {
+                // Keep the unreadable file aside so the next save doesn't destroy the saved servers.
+                try { File.Copy(_filePath, _filePath + ".bak", true); } catch { }
                 return GetDefaultProfiles();
             }
         }
