@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -9,7 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace DradaNo
 {
-    public sealed partial class SettingsWindow : global::Microsoft.UI.Xaml.Window
+    public sealed partial class SettingsWindow : Window
     {
         private bool _settingsSaved;
         public bool Saved { get => _settingsSaved; set => _settingsSaved = value; }
@@ -261,5 +259,3 @@ namespace DradaNo
         }
     }
 }
-
-#pragma warning restore 1591
