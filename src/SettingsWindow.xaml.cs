@@ -32,8 +32,7 @@ namespace DradaNo
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "4", Tag = 4 });
             ParallelismCombo.Items.Add(new ComboBoxItem { Content = "5", Tag = 5 });
 
-            int parallelism = _config.Transfer.Parallelism;
-            ParallelismCombo.SelectedIndex = Math.Min(parallelism - 1, 4);
+            ParallelismCombo.SelectedIndex = Math.Min(_config.Transfer.Parallelism - 1, 4);
 
             // Retries
             RetriesCombo.Items.Add(new ComboBoxItem { Content = "0", Tag = 0 });
@@ -199,7 +198,7 @@ namespace DradaNo
                         return;
                     }
 
-                    var current = new Version(Models.AppConfig.Version.ToString());
+                    var current = Models.AppConfig.Version;
                     var latest = new Version(manifest.Version);
                     if (current >= latest)
                     {

@@ -49,7 +49,7 @@ namespace DradaNo.Models
             if (bytes < 0) return "0 B";
             string[] suf = { "B", "KB", "MB", "GB", "TB" };
             int place = 0;
-            double bcount = (double)bytes;
+            double bcount = bytes;
             // Stops at TB, so larger values stay in TB with a big number, e.g. 2^50 bytes gives
             // "1024 TB".
             while (bcount >= 1024 && place < suf.Length - 1)

@@ -53,7 +53,7 @@ namespace DradaNo.Services
             try
             {
                 // Persist credentials sealed to this user/machine; the caller's list keeps the live plain text.
-                var sealed_ = profiles.Select(p => new FtpProfile
+                var sealedProfiles = profiles.Select(p => new FtpProfile
                 {
                     Id = p.Id,
                     Name = p.Name,
@@ -67,7 +67,7 @@ namespace DradaNo.Services
                     SshKeyPassphrase = SecretProtector.Protect(p.SshKeyPassphrase)
                 }).ToList();
 
-                var json = JsonSerializer.Serialize(sealed_, AppJsonContext.Default.ListFtpProfile);
+                var json = JsonSerializer.Serialize(sealedProfiles, AppJsonContext.Default.ListFtpProfile);
                 await File.WriteAllTextAsync(_filePath, json);
             }
             catch
